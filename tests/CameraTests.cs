@@ -45,7 +45,7 @@ namespace Talnovia.Tests
                 Assert.Equal("Canon EOS R5", Booth.Field(booth.Expect("usb"), "list"));
                 booth.Send("capture");
                 Assert.Equal("no camera", Booth.Field(booth.Expect("error"), "msg"));
-                Assert.DoesNotContain("\"connected\"", booth.During(3.5));
+                Assert.DoesNotContain("\"ev\":\"connected\"", booth.During(3.5));
             }
         }
 

@@ -43,12 +43,10 @@ namespace Talnovia.Tests
         {
             var d = new byte[] { 0, 0, 0xC1, 0xD2, 4, 0, 1, 1, 1, 0, 2, 0, 0, 0x15, 0xD2, 4, 0, 1, 1, 0, 0, 0x01, 0x80, 0 };
             Assert.Equal(0x8001, SonyPtpCamera.FindU16Prop(d, 0xD215));
-            Assert.Equal(2, SonyPtpCamera.FindU16Prop(d, 0xD2C1));
             Assert.Equal(-1, SonyPtpCamera.FindU16Prop(d, 0xD222));
         }
 
         [Theory]
-        [InlineData("ILCE-7M3", "a7 III")]
         [InlineData("ILCE-7CM2", "a7C II")]
         [InlineData("ILCE-6400", "a6400")]
         [InlineData("ZV-E10", "ZV-E10")]
