@@ -22,6 +22,7 @@ namespace RenneNo.Camera
         public static string LastScan = "";
 
         readonly object io = new object();
+        readonly byte[] buf = new byte[512 * 1024];
         UsbK usb;
         uint transaction;
 
@@ -133,7 +134,6 @@ namespace RenneNo.Camera
         /// <summary>One whole container, over as many reads as it takes.</summary>
         byte[] Read()
         {
-            var buf = new byte[512 * 1024];
             byte[] c = null;
             int got = 0;
             do

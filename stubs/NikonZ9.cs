@@ -27,6 +27,7 @@ namespace CameraControl.Devices.Nikon
         /// <summary>Shots go to the body's RAM only, not to the card.</summary>
         public override bool CaptureInSdRam { get; set; }
 
+        /// <summary>Nothing to move; like StartLiveView it fails once the body is unplugged.</summary>
         public override void AutoFocus() { body.Frame(); }
         public override void CapturePhoto() { Shoot(); }
         public override void CapturePhotoNoAf() { Shoot(); }

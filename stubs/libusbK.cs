@@ -28,7 +28,6 @@ namespace libusbK
 
         public string DeviceID { get { return "USB\\VID_" + Body.Vid + "&PID_" + Body.Pid + "\\" + Body.Serial; } }
         public string DeviceDesc { get { return Body.Model; } }
-        public string Mfg { get { return Body.Maker; } }
         public string SerialNumber { get { return Body.Serial; } }
     }
 

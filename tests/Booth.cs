@@ -33,8 +33,11 @@ namespace Talnovia.Tests
             };
             psi.EnvironmentVariables["CAMERA_STANDIN"] = StandIn;
             process = Process.Start(psi);
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
-            process.BeginOutputReadLine(); process.ErrorDataReceived += (s, e) => { if (e.Data != null) lines.Add("ERR " + e.Data); }; process.BeginErrorReadLine();
+            DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+            process.OutputDataReceived += add;
+            process.ErrorDataReceived += add;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
         }
 
         public Booth(params string[] bodies) : this("--folder FOLDER", bodies) { }
