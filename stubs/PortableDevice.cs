@@ -29,7 +29,7 @@ namespace PortableDeviceLib
         /// <summary>The devices plugged in now, not connected.</summary>
         public IEnumerable<PortableDevice> Devices
         {
-            get { return Body.In(null).Select(b => new PortableDevice(b.DeviceId)).ToList(); }
+            get { return Body.In(null).Select(b => new PortableDevice(b.DeviceId, b)).ToList(); }
         }
     }
 
@@ -39,10 +39,12 @@ namespace PortableDeviceLib
         PortableDeviceClass portableDeviceClass;
         internal readonly Body Body;
 
-        public PortableDevice(string deviceId)
+        public PortableDevice(string deviceId) : this(deviceId, Body.In(null).FirstOrDefault(b => b.DeviceId == deviceId)) { }
+
+        internal PortableDevice(string deviceId, Body body)
         {
             DeviceId = deviceId;
-            Body = Body.In(null).FirstOrDefault(b => b.DeviceId == deviceId);
+            Body = body;
         }
 
         public string DeviceId { get; private set; }
