@@ -59,9 +59,11 @@ namespace StandIn
         public byte[] Frame() { return File.ReadAllBytes(FilePath); }
 
         /// <summary>Takes a shot named by pattern and the file's own extension; one saved to the card is
-        /// also written to card/&lt;Maker Model&gt;/ in the stand-in folder.</summary>
+        /// also written to card/&lt;Maker Model&gt;/ in the stand-in folder. Null: refused, no card.</summary>
         public byte[] Shoot(string pattern, bool toCard, out string name)
         {
+            name = null;
+            if (toCard && NoCard) return null;
             byte[] b = Frame();
             name = string.Format(pattern, ++shots) + Path.GetExtension(FilePath).ToUpperInvariant();
             if (toCard)
@@ -116,9 +118,8 @@ namespace StandIn
                     ushort v = BitConverter.ToUInt16(data, 0);
                     if (p0 == S2 && v == 2)
                     {
-                        bool toCard = props[SaveDest] != HostOnly;
-                        if (toCard && body.NoCard) return 0x2013;
-                        shot = body.Shoot("DSC0{0:0000}", toCard, out shotName);
+                        shot = body.Shoot("DSC0{0:0000}", props[SaveDest] != HostOnly, out shotName);
+                        if (shot == null) return 0x2013;
                     }
                     props[(ushort)p0] = v;
                     return OK;

@@ -35,9 +35,9 @@ namespace CameraControl.Devices.Nikon
         /// <summary>A shot to the card is refused without a card; the body reports the shot a moment later.</summary>
         void Shoot()
         {
-            if (!CaptureInSdRam && body.NoCard) throw new DeviceException("no card in the camera", 0x2013);
             string name;
             byte[] b = body.Shoot("DSC_{0:0000}", !CaptureInSdRam, out name);
+            if (b == null) throw new DeviceException("no card in the camera", 0x2013);
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 Thread.Sleep(100);
