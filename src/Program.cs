@@ -146,8 +146,7 @@ namespace RenneNo.Camera
                 // read the file on a background thread, the main thread stays free
                 manager.PhotoCaptured += (s, e) =>
                 {
-                    Thread t = new Thread(Transfer) { IsBackground = true };
-                    t.Start(e);
+                    new Thread(Transfer) { IsBackground = true }.Start(e);
                 };
                 Emit("ready", "folder", folder);
                 TryConnect();
@@ -752,7 +751,7 @@ namespace RenneNo.Camera
         static bool IsBusy(CameraControl.Devices.Classes.DeviceException ex)
         {
             return ex.ErrorCode == CameraControl.Devices.Classes.ErrorCodes.MTP_Device_Busy ||
-                   (uint)ex.ErrorCode == 0x800700AA; // ERROR_BUSY
+                   ex.ErrorCode == 0x800700AA; // ERROR_BUSY
         }
 
         /// <summary>While a capture holds the camera this loop idles, otherwise it

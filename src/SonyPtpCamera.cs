@@ -115,7 +115,7 @@ namespace RenneNo.Camera
                 const System.Reflection.BindingFlags sf = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
                 Func<string, _tagpropertykey> k = name => (_tagpropertykey)keys.GetField(name, sf).GetValue(null);
                 var cmd = k("WPD_COMMAND_MTP_EXT_GET_SUPPORTED_VENDOR_OPCODES");
-                IPortableDeviceValues params_ = (IPortableDeviceValues)(object)new PortableDeviceTypesLib.PortableDeviceValuesClass();
+                IPortableDeviceValues params_ = (IPortableDeviceValues)new PortableDeviceTypesLib.PortableDeviceValuesClass();
                 var ck = k("WPD_PROPERTY_COMMON_COMMAND_CATEGORY");
                 var gv = cmd.fmtid;
                 params_.SetGuidValue(ref ck, ref gv);
@@ -176,8 +176,7 @@ namespace RenneNo.Camera
                 Thread.Sleep(120);
                 Button(PropS2, 1);               // shutter up
                 Button(PropS1, 1);               // release the half-press
-                Thread var = new Thread(() => WaitForShot(before)) { IsBackground = true, Name = "sony-shot" };
-                var.Start();
+                new Thread(() => WaitForShot(before)) { IsBackground = true, Name = "sony-shot" }.Start();
             }
             catch { shooting = false; throw; }
         }
@@ -216,12 +215,12 @@ namespace RenneNo.Camera
                     if (!seen.ToString().EndsWith(" " + hx)) seen.Append(" " + hx);     // each state recorded ONCE for the log
                     if (n <= 0x8000 && (n != -1 || taken)) { if (taken) return; Thread.Sleep(150); continue; }
                     // GetObjectInfo of the shot: the body's name and size for what it holds in memory
-                    var info = dev.ExecuteReadData(GetObjectInfo, new[] { (uint)ShotObject });
+                    var info = dev.ExecuteReadData(GetObjectInfo, new[] { ShotObject });
                     if (!Ok(info.ErrorCode) || info.Data == null) { lastGa = "objinfo " + Hex(info.ErrorCode); Thread.Sleep(150); continue; }
                     string name; uint size;
                     ParseObjectInfo(info.Data, out name, out size);
                     if (size == 0) { Thread.Sleep(150); continue; }
-                    var rd = dev.ExecuteReadData(GetObject, new[] { (uint)ShotObject });
+                    var rd = dev.ExecuteReadData(GetObject, new[] { ShotObject });
                     if (!Ok(rd.ErrorCode) || rd.Data == null || rd.Data.Length < 1024)
                     {
                         Thread.Sleep(150); continue;        // not ready yet
@@ -279,7 +278,7 @@ namespace RenneNo.Camera
         {
             var d = new LiveViewData { IsLiveViewRunning = true };
             if (shooting) return d;     // never poll while a shot is being read
-            var r = dev.ExecuteReadData(GetObject, new[] { (uint)LiveObject });
+            var r = dev.ExecuteReadData(GetObject, new[] { LiveObject });
             if (!Ok(r.ErrorCode) || r.Data == null) return d;
             // The bytes carry their own little header: offset 0 is the JPEG's offset, offset 4 its length.
             byte[] jpg = LiveJpeg(r.Data);
@@ -353,12 +352,10 @@ namespace RenneNo.Camera
             if (d == null || d.Length < 53) return;
             size = BitConverter.ToUInt32(d, 8);
             // after the fixed fields the name is a length-prefixed UTF-16 string
-            int i = 52;
-            int cnt = d[i];
+            int cnt = d[52];
             if (cnt > 0 && 53 + cnt * 2 <= d.Length)
             {
-                string s = System.Text.Encoding.Unicode.GetString(d, 53, cnt * 2).TrimEnd('\0');
-                name = s;
+                name = System.Text.Encoding.Unicode.GetString(d, 53, cnt * 2).TrimEnd('\0');
             }
         }
     
