@@ -164,7 +164,7 @@ namespace RenneNo.Camera
         /// <summary>S1 down → S2 down → S2 up → S1 up, then the shot is collected on a background thread.</summary>
         void BodyShoot(bool af)
         {
-            if (shooting) throw new DeviceException("busy", 0x2019);
+            if (shooting) throw new DeviceException("busy", ErrorCodes.MTP_Device_Busy);
             shooting = true;                     // held until the shot has been collected
             try
             {
@@ -184,7 +184,7 @@ namespace RenneNo.Camera
         void Button(ushort prop, ushort v)
         {
             uint rc = WriteU16(SetControlDeviceB, prop, v);
-            if (rc == 0x2019) throw new DeviceException("busy", 0x2019);
+            if (rc == ErrorCodes.MTP_Device_Busy) throw new DeviceException("busy", ErrorCodes.MTP_Device_Busy);
             if (!Ok(rc)) throw new DeviceException("Sony button " + Hex(prop) + " refused " + Hex(rc), rc);
         }
     
