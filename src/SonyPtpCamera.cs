@@ -91,11 +91,11 @@ namespace RenneNo.Camera
         {
             uint code;
             try { code = dev.ExecuteReadData(SDIOConnect, new uint[] { step, 0, 0 }).ErrorCode; }
-            catch (Exception z) { code = 0xFFFF; LastInfo = "connect " + step + " read: " + z.Message; }
+            catch (Exception ex) { code = 0xFFFF; LastInfo = "connect " + step + " read: " + ex.Message; }
             if (Ok(code)) return;
             uint cw;
             try { cw = dev.ExecuteWithNoData(SDIOConnect, new uint[] { step, 0, 0 }); }
-            catch (Exception z) { throw new DeviceException("Sony connect " + step + " failed " + Hex(code) + " / " + z.Message, code); }
+            catch (Exception ex) { throw new DeviceException("Sony connect " + step + " failed " + Hex(code) + " / " + ex.Message, code); }
             if (!Ok(cw))
                 throw new DeviceException("Sony connect " + step + " failed " + Hex(code) + " / " + Hex(cw) + " | " + VendorOps(dev), cw);
         }
@@ -116,11 +116,11 @@ namespace RenneNo.Camera
                 Func<string, _tagpropertykey> k = name => (_tagpropertykey)keys.GetField(name, sf).GetValue(null);
                 var cmd = k("WPD_COMMAND_MTP_EXT_GET_SUPPORTED_VENDOR_OPCODES");
                 IPortableDeviceValues params_ = (IPortableDeviceValues)new PortableDeviceTypesLib.PortableDeviceValuesClass();
-                var ck = k("WPD_PROPERTY_COMMON_COMMAND_CATEGORY");
-                var gv = cmd.fmtid;
-                params_.SetGuidValue(ref ck, ref gv);
-                var ckk = k("WPD_PROPERTY_COMMON_COMMAND_ID");
-                params_.SetUnsignedIntegerValue(ref ckk, cmd.pid);
+                var categoryKey = k("WPD_PROPERTY_COMMON_COMMAND_CATEGORY");
+                var category = cmd.fmtid;
+                params_.SetGuidValue(ref categoryKey, ref category);
+                var idKey = k("WPD_PROPERTY_COMMON_COMMAND_ID");
+                params_.SetUnsignedIntegerValue(ref idKey, cmd.pid);
                 IPortableDeviceValues results;
                 cls.SendCommand(0U, params_, out results);
                 var opsKey = k("WPD_PROPERTY_MTP_EXT_VENDOR_OPERATION_CODES");
@@ -135,7 +135,7 @@ namespace RenneNo.Camera
                 finally { Marshal.FreeHGlobal(vp); }
                 return sb.ToString();
             }
-            catch (Exception z) { return "vendor ops: " + z.GetType().Name + " " + z.Message; }
+            catch (Exception ex) { return "vendor ops: " + ex.GetType().Name + " " + ex.Message; }
         }
     
         #region Photo settings
@@ -207,7 +207,7 @@ namespace RenneNo.Camera
                 DateTime until = DateTime.Now.AddSeconds(12);
                 bool taken = false;
                 System.Text.StringBuilder seen = new System.Text.StringBuilder();
-                string lastGa = "";
+                string lastInfoErr = "";
                 while (DateTime.Now < until)
                 {
                     int n = InMemory();
@@ -216,7 +216,7 @@ namespace RenneNo.Camera
                     if (n <= 0x8000 && (n != -1 || taken)) { if (taken) return; Thread.Sleep(150); continue; }
                     // GetObjectInfo of the shot: the body's name and size for what it holds in memory
                     var info = dev.ExecuteReadData(GetObjectInfo, new[] { ShotObject });
-                    if (!Ok(info.ErrorCode) || info.Data == null) { lastGa = "objinfo " + Hex(info.ErrorCode); Thread.Sleep(150); continue; }
+                    if (!Ok(info.ErrorCode) || info.Data == null) { lastInfoErr = "objinfo " + Hex(info.ErrorCode); Thread.Sleep(150); continue; }
                     string name; uint size;
                     ParseObjectInfo(info.Data, out name, out size);
                     if (size == 0) { Thread.Sleep(150); continue; }
@@ -232,7 +232,7 @@ namespace RenneNo.Camera
                     Thread.Sleep(200);
                 }
                 if (!taken) CameraControl.Devices.Log.Error("sony: the camera took no picture (focus? card? release priority?) | in-memory:" + seen +
-                    (lastGa != "" ? " | " + lastGa : "") + " | " + LastButtons);
+                    (lastInfoErr != "" ? " | " + lastInfoErr : "") + " | " + LastButtons);
             }
             catch (Exception ex) { try { CameraControl.Devices.Log.Error("sony shot", ex); } catch { } }
             finally { shooting = false; }
