@@ -45,11 +45,11 @@ namespace RenneNo.Camera
         static string lastLiveErr = "";
 
         // rolling log of recent exceptions, shown in the diag output
-        static readonly System.Collections.Generic.List<string> recent =
-            new System.Collections.Generic.List<string>();
+        static readonly List<string> recent =
+            new List<string>();
         // exceptions already shown once, to stop the 3s connect loop repeating them
-        static readonly System.Collections.Generic.Dictionary<string, string> failedOnce =
-            new System.Collections.Generic.Dictionary<string, string>();
+        static readonly Dictionary<string, string> failedOnce =
+            new Dictionary<string, string>();
         static string lastUsbK = ""; // the reason the libusbK branch last failed/worked, for Diag
         static int tries; // consecutive connect attempts that found no camera
 
@@ -170,8 +170,7 @@ namespace RenneNo.Camera
         {
             try
             {
-                return manager != null && System.Linq.Enumerable.Any(manager.ConnectedDevices,
-                    d => d != null && d.IsConnected);
+                return manager != null && manager.ConnectedDevices.Any(d => d != null && d.IsConnected);
             }
             catch { return false; }
         }
@@ -210,7 +209,7 @@ namespace RenneNo.Camera
             {
                 var cam = manager.SelectedCameraDevice;
                 if (cam == null || !cam.IsConnected)
-                    cam = System.Linq.Enumerable.First(manager.ConnectedDevices, d => d.IsConnected);
+                    cam = manager.ConnectedDevices.First(d => d.IsConnected);
                 Connected(cam);
             }
         }
@@ -231,7 +230,7 @@ namespace RenneNo.Camera
             s = (s ?? "").ToUpperInvariant();
             foreach (string noise in new[] { "NIKON CORPORATION", "NIKON", "SONY", "CANON", "CORPORATION" })
                 s = s.Replace(noise, "");
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             foreach (char c in s)
                 if (char.IsLetterOrDigit(c)) sb.Append(c);
             return sb.ToString();
@@ -449,7 +448,7 @@ namespace RenneNo.Camera
             try
             {
                 int n = manager == null ? 0 : manager.ConnectedDevices.Count;
-                sb.AppendLine("connected now: " + (HasCamera() ? Name(manager.SelectedCameraDevice ?? System.Linq.Enumerable.First(manager.ConnectedDevices, d => d.IsConnected)) : "none") + " (" + n + " in list)");
+                sb.AppendLine("connected now: " + (HasCamera() ? Name(manager.SelectedCameraDevice ?? manager.ConnectedDevices.First(d => d.IsConnected)) : "none") + " (" + n + " in list)");
             }
             catch (Exception ex) { sb.AppendLine("connected now: " + ex.Message); }
             try
@@ -584,7 +583,7 @@ namespace RenneNo.Camera
             bool connected = HasCamera();
             string name = connected ? Name(manager.SelectedCameraDevice != null && manager.SelectedCameraDevice.IsConnected
                 ? manager.SelectedCameraDevice
-                : System.Linq.Enumerable.First(manager.ConnectedDevices, d => d.IsConnected)) : "";
+                : manager.ConnectedDevices.First(d => d.IsConnected)) : "";
             if (!connected) lastName = ""; // so the next connection announces itself again
             Line("{\"ev\":\"status\",\"connected\":" + (connected ? "true" : "false")
                 + ",\"name\":" + J(name)
@@ -663,7 +662,7 @@ namespace RenneNo.Camera
                 // with live view on, focus first under camLock
                 if (wasLive)
                 {
-                    System.Threading.Thread.Sleep(120); // let the in-flight GetLiveViewImage return
+                    Thread.Sleep(120); // let the in-flight GetLiveViewImage return
                     try { lock (camLock) { cam.AutoFocus(); } }
                     catch (Exception ex) { Emit("log", "msg", "lv af: " + ex.Message); } // proceed without the lens move
                 }
@@ -695,7 +694,7 @@ namespace RenneNo.Camera
                     }
                     catch (CameraControl.Devices.Classes.DeviceException ex)
                     {
-                        if (IsBusy(ex)) { System.Threading.Thread.Sleep(150); continue; }
+                        if (IsBusy(ex)) { Thread.Sleep(150); continue; }
                         if (Fallback(cam, ex.Message, ref firstErr, ref noAf, ref triedNoAf, ref wasLive, ref triedLvOff, ref triedRam))
                             continue;
                         Emit("error", "msg", "capture: " + (firstErr ?? ex.Message));
@@ -730,7 +729,7 @@ namespace RenneNo.Camera
                 triedNoAf = true;
                 noAf = true;
                 Emit("log", "msg", "capture retry without af: " + why);
-                System.Threading.Thread.Sleep(150);
+                Thread.Sleep(150);
                 return true;
             }
             if (!triedLvOff && (lv || liveRunning))
@@ -742,7 +741,7 @@ namespace RenneNo.Camera
                 liveRunning = false;
                 pauseUntil = DateTime.Now.AddSeconds(8); // hold live view off until transfer frees the body
                 Emit("log", "msg", "capture retry without live view: " + why);
-                System.Threading.Thread.Sleep(400);
+                Thread.Sleep(400);
                 return true;
             }
             return TryWithoutCard(cam, ref triedRam, why);
@@ -799,7 +798,7 @@ namespace RenneNo.Camera
                         {
                             frame = jpg;
                             frameSeq++;
-                            System.Threading.Monitor.PulseAll(frameLock);
+                            Monitor.PulseAll(frameLock);
                         }
                     }
                     Thread.Sleep(50);
@@ -844,7 +843,7 @@ namespace RenneNo.Camera
             try { lock (camLock) { cam.StopLiveView(); } }
             catch (Exception ex) { Emit("log", "msg", "lv stop: " + ex.Message); }
             liveRunning = false;
-            lock (frameLock) { frame = null; frameSeq++; System.Threading.Monitor.PulseAll(frameLock); }
+            lock (frameLock) { frame = null; frameSeq++; Monitor.PulseAll(frameLock); }
             Emit("liveoff", "name", "");
         }
 
@@ -891,14 +890,14 @@ namespace RenneNo.Camera
                     s.ReadTimeout = 3000;
                     s.WriteTimeout = 5000;
                     var req = new byte[2048];
-                    var head = new System.Text.StringBuilder();
+                    var head = new StringBuilder();
                     while (head.ToString().IndexOf("\r\n\r\n", StringComparison.Ordinal) < 0)
                     {
                         int n = s.Read(req, 0, req.Length);
                         if (n <= 0 || head.Length > 16384) return;
-                        head.Append(System.Text.Encoding.ASCII.GetString(req, 0, n));
+                        head.Append(Encoding.ASCII.GetString(req, 0, n));
                     }
-                    var hdr = System.Text.Encoding.ASCII.GetBytes(
+                    var hdr = Encoding.ASCII.GetBytes(
                         "HTTP/1.1 200 OK\r\nContent-Type: multipart/x-mixed-replace; boundary=sbframe\r\n"
                         + "Cache-Control: no-cache, no-store\r\nPragma: no-cache\r\nConnection: close\r\n\r\n");
                     s.Write(hdr, 0, hdr.Length);
@@ -910,13 +909,13 @@ namespace RenneNo.Camera
                         int seq;
                         lock (frameLock)
                         {
-                            if (frameSeq == last) System.Threading.Monitor.Wait(frameLock, 1500);
+                            if (frameSeq == last) Monitor.Wait(frameLock, 1500);
                             f = frame;
                             seq = frameSeq;
                         }
                         if (f == null) { last = seq; continue; } // live view not running
                         last = seq;
-                        var part = System.Text.Encoding.ASCII.GetBytes(
+                        var part = Encoding.ASCII.GetBytes(
                             "--sbframe\r\nContent-Type: image/jpeg\r\nContent-Length: " + f.Length + "\r\n\r\n");
                         s.Write(part, 0, part.Length);
                         s.Write(f, 0, f.Length);
@@ -936,7 +935,7 @@ namespace RenneNo.Camera
             try { cam.CaptureInSdRam = true; } catch { return false; }
             Emit("log", "msg", "card fallback: " + why);
             Emit("nocard", "msg", why); // tells the booth right away that the card is no longer used
-            System.Threading.Thread.Sleep(200); // let the body's mode switch land
+            Thread.Sleep(200); // let the body's mode switch land
             return true;
         }
 
@@ -969,7 +968,7 @@ namespace RenneNo.Camera
                         try
                         {
                             byte[] b = File.ReadAllBytes(cmd.Substring(10).Trim());
-                            lock (frameLock) { frame = b; frameSeq++; System.Threading.Monitor.PulseAll(frameLock); }
+                            lock (frameLock) { frame = b; frameSeq++; Monitor.PulseAll(frameLock); }
                         }
                         catch (Exception ex) { Emit("error", "msg", "testframe: " + ex.Message); }
                     }
@@ -1006,7 +1005,7 @@ namespace RenneNo.Camera
                 catch { }
                 Application.Exit();
             });
-            System.Threading.Thread.Sleep(3000);
+            Thread.Sleep(3000);
             Environment.Exit(0);
         }
 
